@@ -1,0 +1,82 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Libs.LDAP.Core;
+
+namespace ServerRequestManagerLdapLib
+{
+    /// <summary>
+    /// One IPv4 TCP socket per instance. Init must connect it before SendRequest.
+    /// </summary>
+    public class LdapClient
+    {
+        #region attribute variables
+
+        private static readonly object _locker = new object();
+        private readonly Socket m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+
+        #endregion
+
+        public void Init(string hostname, int port)
+        {
+            string hostTarget = hostname;
+            try
+            {
+                // If resolution fails or returns no address, hostTarget stays as given and must
+                // then parse as a literal IP. Otherwise only the first address is used.
+                IPHostEntry ipE = Dns.GetHostEntry(hostname);
+                if (ipE.AddressList.Length == 0)
+                    throw new Exception("Invalid host name:" + hostname);
+                hostTarget = ipE.AddressList[0].ToString();
+            }
+            catch (Exception)
+            {
+            }
+            var remoteEndPoint = new IPEndPoint(IPAddress.Parse(hostTarget), port);
+            m_socWorker.Connect(remoteEndPoint);
+        }
+
+        public byte[] SendRequest(byte[] outLdapClient)
+        {
+            byte[] msgBuffer = null;
+            try
+            {
+                m_socWorker.ReceiveBufferSize = 65000;
+                m_socWorker.SendBufferSize = 65000;
+                m_socWorker.Send(outLdapClient);
+                msgBuffer = ReceiveTransacation();
+                return msgBuffer;
+            }
+            catch (Exception ex)
+            {
+                // The original exception is wrapped, and only its message is kept.
+                throw new Exception("LdapClient.SendRequest Error:" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Polls every 100 ms with no timeout. It returns only the bytes available at the moment
+        /// data first appears.
+        /// </summary>
+        public byte[] ReceiveTransacation()
+        {
+            if (m_socWorker == null)
+            {
+                return null;
+            }
+
+            var msgBuffer = new byte[0];
+            while (true)
+            {
+                if (m_socWorker.Available != 0)
+                    break;
+                Thread.Sleep(100);
+            }
+
+            msgBuffer = new byte[m_socWorker.Available];
+            m_socWorker.Receive(msgBuffer);
+            return msgBuffer;
+        }
+    }
+}

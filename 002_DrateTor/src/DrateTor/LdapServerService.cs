@@ -1,0 +1,69 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+using System.Threading;
+using ServerRequestManagerLdapLib;
+
+namespace DrateTor
+{
+    public partial class LdapServerService : ServiceBase
+    {
+        private Thread _serviceThread;
+        private ServerRequestManagerLdap _srp = new ServerRequestManagerLdap();     
+
+        public LdapServerService()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+
+            // Creating an event source needs administrator rights; running as Local System allows
+            // it, and the check keeps later starts from repeating it.
+            if(!EventLog.SourceExists(Utils.GetEventSourceName()))
+            {
+                EventLog.CreateEventSource(Utils.GetEventSourceName(), Utils.GetEventLogName());
+                Utils.WriteLogEntry(Utils.GetEventSourceName(), "Created Event Source:" + Utils.GetEventSourceName() + " EventLogName:" + Utils.GetEventLogName(), EventLogEntryType.Information);
+            }
+
+            StartService();
+        }
+
+        protected override void OnStop()
+        {
+            Utils.WriteLogEntry(Utils.GetEventSourceName(), "Stopping Service", EventLogEntryType.Information);
+
+            // The server is stopped through the current _srp, which StartServerThread replaced, so
+            // the instance started is the one stopped.
+            _srp.ServerStop();
+            _serviceThread = null;
+            // A fresh instance is left so a later start or stop never reuses a stopped server.
+            _srp = new ServerRequestManagerLdap();
+
+            Utils.WriteLogEntry(Utils.GetEventSourceName(), "Service Stopped", EventLogEntryType.Information);
+        }
+
+        protected void StartService()
+        {
+            Utils.WriteLogEntry(Utils.GetEventSourceName(), "Starting Service", EventLogEntryType.Information);
+
+            // ServerStart runs on this thread so OnStart can return before the server finishes
+            // starting.
+            _serviceThread = new Thread(StartServerThread);
+            _serviceThread.Start();
+
+            // Logged once the thread is launched, not once the server is listening.
+            Utils.WriteLogEntry(Utils.GetEventSourceName(), "Service Started", EventLogEntryType.Information);
+        }
+
+        private void StartServerThread()
+        {
+            // Replaces the instance made at construction; OnStop reads _srp after this, so a stop
+            // racing this line may stop the older, unstarted instance.
+            _srp = new ServerRequestManagerLdap();
+
+            Utils.WriteLogEntry(Utils.GetEventSourceName(), "Starting Server Thread", EventLogEntryType.Information);
+            _srp.ServerStart();
+        }
+    }
+}
