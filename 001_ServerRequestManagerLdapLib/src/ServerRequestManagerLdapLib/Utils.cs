@@ -399,7 +399,7 @@ namespace ServerRequestManagerLdapLib
         /// otherwise.
         /// </summary>
         public static string WriteLogEntry(String Source, String Message, EventLogEntryType EventType,
-                                           int EventId, short Category, byte[] rawData )
+                                           int EventId = 2, short Category = 1, byte[] rawData = null)
         {
             string result = String.Empty;
             lock (_locker2)
