@@ -237,8 +237,8 @@ namespace ServerRequestManagerLdapLib
             return true;
         }
         /// <summary>
-        /// Relays raw request bytes and returns the raw response bytes. For a search, exactly two
-        /// messages are read and concatenated in arrival order.
+        /// Relays raw request bytes and returns the raw response bytes. For a search, messages are
+        /// read up to and including SearchResultDone and concatenated in arrival order.
         /// </summary>
         public byte[] Other(byte[] otherRequest, LdapPacket inPacket, bool isSearch)
         {
@@ -264,17 +264,20 @@ namespace ServerRequestManagerLdapLib
             if (isSearch)
             {
                 Utils.WriteTraceFile($"LdapConnectionDirect Other(). This is a search response. Combining SearchRequestEntry + SearchRequestDone ", _trace);
-                ReadData(stream, out byte[] contentBytes2, out LdapPacket packet2);
-                byte[] b3 = new byte[contentBytes.Length + contentBytes2.Length];
-                System.Buffer.BlockCopy(contentBytes, 0, b3, 0, contentBytes.Length);
-                System.Buffer.BlockCopy(contentBytes2, 0, b3, contentBytes.Length, contentBytes2.Length);
+                var combined = new List<byte>(contentBytes);
+                while (!Libs.LDAP.Core.Utils.Any<LdapAttribute>(packet.ChildAttributes, o => o.LdapOperation == LdapOperation.SearchResultDone))
+                {
+                    packet.Dispose();
+                    ReadData(stream, out contentBytes, out packet);
+                    combined.AddRange(contentBytes);
+                }
+                byte[] b3 = combined.ToArray();
                 if (_tracePacket)
                 {
                     Utils.WriteTraceFile($"LdapConnectionDirect Other() Combined search outbound data:\r\n{Utils.HexDump(b3, 16)}", _trace);
                 }
                 // These packets were parsed only for tracing. The raw bytes are what is returned.
                 packet.Dispose();
-                packet2.Dispose();
                 return b3;
             }
             return contentBytes;

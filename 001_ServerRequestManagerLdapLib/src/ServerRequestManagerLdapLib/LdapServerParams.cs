@@ -182,7 +182,7 @@ namespace ServerRequestManagerLdapLib
                 LdapGatewayServiceAccount = propFile.Get("LdapGatewayServiceAccount", "").Trim();
                 LdapGatewayServiceAccountPw = propFile.Get("LdapGatewayServiceAccountPw", "").Trim();
 
-                Utils.WriteTraceFile("ServerParameters: Gateway Server Service Account:  LdapGatewayServiceAccount=" + LdapGatewayServiceAccount + ", LdapGatewayServiceAccountPw=" + Utils.Mask(LdapGatewayServiceAccountPw, LdapGatewayServiceAccountPw.Length, '*'), true);
+                Utils.WriteTraceFile("ServerParameters: Gateway Server Service Account:  LdapGatewayServiceAccount=" + LdapGatewayServiceAccount + ", LdapGatewayServiceAccountPw=" + Utils.Mask(LdapGatewayServiceAccountPw, 0, '*'), true);
 
                 if(LdapGatewayServiceAccount.Length == 0)
                 {

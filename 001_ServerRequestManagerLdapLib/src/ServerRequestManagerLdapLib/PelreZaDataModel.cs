@@ -260,13 +260,12 @@ namespace ServerRequestManagerLdapLib
                 }
                 else
                 {
+                    byPassMfa = user.BypassMFA;
                     Utils.WriteTraceFile(string.Format("PelreZaDataModel Validate() FindUser() {0} Ok. sfaOnly={1} PinResetMode ={2} byPassMfa={3}", username, sfaOnly, user.PasswordReset, user.BypassMFA), true);
                 }
             }
 
             string otp = string.Empty;
-            // byPassMfa is never set to true in this method, so this split runs whenever sfaOnly
-            // is false.
             if (!sfaOnly && !byPassMfa)
             {
                 /*
@@ -317,7 +316,7 @@ namespace ServerRequestManagerLdapLib
             // SetServerParams.
             SetDefaultAuthMethods(_options);
             // The code is masked in full, so the trace line shows only its length.
-            Utils.WriteTraceFile("PelreZaDataModel ValidateFirstFactor() Calling ValidateMFA() OTP=" + Utils.Mask(otp, otp.Length, '*') + ".", _options.Trace);
+            Utils.WriteTraceFile("PelreZaDataModel ValidateFirstFactor() Calling ValidateMFA() OTP=" + Utils.Mask(otp, 0, '*') + ".", _options.Trace);
             return ValidateMFA(username, otp);
         }
 

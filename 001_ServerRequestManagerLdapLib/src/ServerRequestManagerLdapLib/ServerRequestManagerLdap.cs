@@ -46,8 +46,7 @@ namespace ServerRequestManagerLdapLib
         }
 
         /// <summary>
-        /// Only sets the flag. The listener checks it between accepts, so it exits after the next
-        /// accepted connection.
+        /// Sets the flag and stops the listener, which ends its pending accept and its thread.
         /// </summary>
         public int ServerStop()
         {
@@ -55,6 +54,7 @@ namespace ServerRequestManagerLdapLib
                 EventLogEntryType.Information,
                 2, 1, null);
             _shutdown = true;
+            _tcpListener?.Stop();
             return 0;
         }
 
@@ -104,9 +104,9 @@ namespace ServerRequestManagerLdapLib
                 if (!started)
                     try
                     {
-                        // Binds on every interface. The port is read once here, so a later
-                        // settings refresh does not rebind.
-                        _tcpListener = new TcpListener(IPAddress.Any, _serverparms.LdapGatewayPort);
+                        // Binds on LdapGatewayEndPoint, or on every interface when it is empty. The
+                        // address and port are read once here, so a later settings refresh does not rebind.
+                        _tcpListener = new TcpListener(string.IsNullOrEmpty(_serverparms.LdapGatewayEndPoint) ? IPAddress.Any : IPAddress.Parse(_serverparms.LdapGatewayEndPoint), _serverparms.LdapGatewayPort);
 
                         _listenThread = new Thread(ListenForClients);
                         Utils.WriteLogEntry(Utils.GetEventSourceName(), "Listener: Starting",
@@ -120,6 +120,7 @@ namespace ServerRequestManagerLdapLib
                         Utils.WriteTraceFile("Listener: Exception: " + ex.Message + " " + ex);
                         return 1;
                     }
+                Thread.Sleep(100);
             }
 
             Utils.WriteTraceFile("Listener: Ending On Shutdown Request.");

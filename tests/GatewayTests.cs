@@ -1,0 +1,136 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Libs.LDAP.Core;
+using Xunit;
+
+[Collection("gateway")]
+public class GatewayTests
+{
+    const string Uri = "ldap://127.0.0.1:23389";
+    readonly Gateway _gateway;
+
+    public GatewayTests(Gateway gateway)
+    {
+        _gateway = gateway;
+        gateway.Configure();
+    }
+
+    static string Dn(string user)
+    {
+        return "uid=" + user + ",ou=people," + Gateway.Base;
+    }
+
+    [Fact]
+    public void SentCodeBindsAndSearchesPassThrough()
+    {
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,S").Code);
+        string[] sms = _gateway.Sent("alice").Last();
+        Assert.Equal("Sms", sms[1]);
+
+        var one = Gateway.Ldap("ldapsearch", Uri, Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (uid=alice) dn");
+        Assert.Equal(0, one.Code);
+        Assert.Contains("dn: " + Dn("alice"), one.Output);
+        var two = Gateway.Ldap("ldapsearch", Uri, Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (|(uid=alice)(uid=bob)) dn");
+        Assert.Equal(0, two.Code);
+        Assert.Contains("dn: " + Dn("bob"), two.Output);
+        Assert.Contains("numEntries: 2", two.Output);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "bob-secret," + sms[2]).Code);
+        Assert.DoesNotContain(sms[2], string.Concat(Directory.GetFiles(Path.Combine(Gateway.Bin, "logs")).Select(File.ReadAllText)));
+    }
+
+    [Fact]
+    public void MethodWhoseAllowSettingIsOffIsRefused()
+    {
+        _gateway.Configure("AllowSMS=0");
+        int sent = _gateway.Sent("alice").Length;
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,SendSMS").Code);
+        Assert.Equal(sent, _gateway.Sent("alice").Length);
+    }
+
+    [Fact]
+    public async Task ApprovedPushBinds()
+    {
+        var bind = Task.Run(() => Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,?"));
+        string[] push = null;
+        for (int i = 0; i < 100 && push == null; i++)
+        {
+            Thread.Sleep(100);
+            push = _gateway.Sent("alice").LastOrDefault(l => l[1] == "PushApp");
+        }
+        Assert.NotNull(push);
+        File.AppendAllText(_gateway.Users + ".approved", push[2] + "\n");
+        Assert.Equal(0, (await bind).Code);
+    }
+
+    [Fact]
+    public void BypassMfaUserBindsWithThePasswordAlone()
+    {
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
+    }
+
+    [Fact]
+    public void TargetPelreZaChecksItsOwnPasswordForUidAndCnNames()
+    {
+        _gateway.Configure("LdapTargetDirectory=PelreZa");
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-pelreza").Code);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, "cn=bob,ou=people," + Gateway.Base, "bob-pelreza").Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
+    }
+
+    [Fact]
+    public void EmptyBindOrSearchBeforeAnyBindUsesTheServiceAccount()
+    {
+        Assert.Contains("numEntries: 3", Gateway.Ldap("ldapsearch", Uri, null, null, "-b " + Gateway.Base + " (uid=*) dn").Output);
+
+        var search = new LdapAttribute(LdapOperation.SearchRequest);
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.OctetString, Gateway.Base));
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.Enumerated, 2));
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.Enumerated, 0));
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.Integer, 0));
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.Integer, 0));
+        search.ChildAttributes.Add(new LdapAttribute(UniversalDataType.Boolean, false));
+        search.ChildAttributes.Add(new LdapAttribute((byte)7, "uid"));
+        search.ChildAttributes.Add(new LdapAttribute(new Tag(TagClass.Universal, true, (byte)UniversalDataType.Sequence)));
+        var request = new LdapPacket(1);
+        request.ChildAttributes.Add(search);
+        var answers = new List<LdapAttribute>();
+        using (var client = new TcpClient("127.0.0.1", Gateway.Port))
+        {
+            byte[] bytes = request.GetBytes();
+            client.GetStream().Write(bytes, 0, bytes.Length);
+            while (answers.LastOrDefault()?.LdapOperation != LdapOperation.SearchResultDone && LdapPacket.TryParsePacket(client.GetStream(), out LdapPacket answer))
+            {
+                answers.Add(answer.ChildAttributes[1]);
+            }
+        }
+        Assert.Equal(4, answers.Count);
+        Assert.Equal(0, answers.Last().ChildAttributes[0].GetValue<int>());
+    }
+
+    [Fact]
+    public void ServiceUnderMonoServiceAnswersAndEndsOnKill()
+    {
+        const int port = 23391;
+        string dir = Path.Combine(_gateway.Work, "service");
+        Directory.CreateDirectory(dir);
+        foreach (string file in Directory.GetFiles(Gateway.Bin))
+        {
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        }
+        _gateway.ConfigureIn(dir, port);
+        var info = new ProcessStartInfo("mono-service", "-l:" + dir + "/lock -d:" + dir + " --no-daemon DrateTor.exe") { UseShellExecute = false };
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        var service = Process.Start(info);
+        Gateway.WaitForPort(port, true);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
+
+        Gateway.Run("kill", service.Id.ToString());
+        Assert.True(service.WaitForExit(10000));
+        Gateway.WaitForPort(port, false);
+    }
+}
