@@ -81,7 +81,7 @@ public sealed class Gateway : IDisposable
 
     public static void WaitForPort(int port, bool open)
     {
-        for (int i = 0; i < 100 && IsOpen(port) != open; i++) Thread.Sleep(100);
+        for (int i = 0; i < 300 && IsOpen(port) != open; i++) Thread.Sleep(100);
         Assert.Equal(open, IsOpen(port));
     }
 

@@ -125,12 +125,19 @@ public class GatewayTests
         _gateway.ConfigureIn(dir, port);
         var info = new ProcessStartInfo("mono-service", "-l:" + dir + "/lock -d:" + dir + " --no-daemon DrateTor.exe") { UseShellExecute = false };
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
-        var service = Process.Start(info);
-        Gateway.WaitForPort(port, true);
-        Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
-
-        Gateway.Run("kill", service.Id.ToString());
-        Assert.True(service.WaitForExit(10000));
-        Gateway.WaitForPort(port, false);
+        using (var service = Process.Start(info))
+        {
+            try
+            {
+                Gateway.WaitForPort(port, true);
+                Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
+            }
+            finally
+            {
+                Gateway.Run("kill", service.Id.ToString());
+            }
+            Assert.True(service.WaitForExit(10000));
+            Gateway.WaitForPort(port, false);
+        }
     }
 }
