@@ -28,7 +28,7 @@ public sealed class Gateway : IDisposable
     {
         Directory.CreateDirectory(Work);
         // bob's PelreZa password differs from his directory one, so a test can tell which was checked.
-        File.WriteAllLines(Users, new[] { "alice=alice-secret", "bob=bob-pelreza,BypassMFA", "ldapgw=gateway-secret,BypassMFA" });
+        File.WriteAllLines(Users, new[] { "alice=alice-secret", "bob=bob-pelreza,BypassMFA", "ldapgw=gateway-secret,BypassMFA", "gwlocal=local-secret" });
         Assert.Equal(0, Run("sh", Path.Combine(Repo, "stubs/slapd/start.sh") + " " + Path.Combine(Work, "slapd") + " " + BackendPort).Code);
         Configure();
         new Thread(() => _server.ServerStart()) { IsBackground = true }.Start();

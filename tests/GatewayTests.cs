@@ -83,6 +83,17 @@ public class GatewayTests
     }
 
     [Fact]
+    public void TargetActiveDirectoryChecksTheLocalAccount()
+    {
+        Assert.Equal(0, Gateway.Run("sh", "-c \"id gwlocal || useradd -M gwlocal; echo gwlocal:local-secret | chpasswd\"").Code);
+        _gateway.Configure("LdapTargetDirectory=ActiveDirectory");
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "local-secret,S").Code);
+        string code = _gateway.Sent("gwlocal").Last()[2];
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "local-secret," + code).Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "wrong-secret," + code).Code);
+    }
+
+    [Fact]
     public void EmptyBindOrSearchBeforeAnyBindUsesTheServiceAccount()
     {
         Assert.Contains("numEntries: 3", Gateway.Ldap("ldapsearch", Uri, null, null, "-b " + Gateway.Base + " (uid=*) dn").Output);
