@@ -14,6 +14,7 @@ using Xunit;
 public sealed class Gateway : IDisposable
 {
     public const int BackendPort = 23890;
+    public const int BackendTlsPort = 23636;
     public const int Port = 23389;
     public const string Base = "dc=example,dc=com";
     public static readonly string Bin = Path.GetDirectoryName(typeof(ServerRequestManagerLdap).Assembly.Location);
@@ -23,13 +24,21 @@ public sealed class Gateway : IDisposable
     int _version;
 
     public string Users => Path.Combine(Work, "users.txt");
+    public string Pfx => Path.Combine(Work, "gateway.pfx");
+    public string Thumbprint { get; }
 
     public Gateway()
     {
         Directory.CreateDirectory(Work);
         // bob's PelreZa password differs from his directory one, so a test can tell which was checked.
         File.WriteAllLines(Users, new[] { "alice=alice-secret", "bob=bob-pelreza,BypassMFA", "ldapgw=gateway-secret,BypassMFA", "gwlocal=local-secret" });
-        Assert.Equal(0, Run("sh", Path.Combine(Repo, "stubs/slapd/start.sh") + " " + Path.Combine(Work, "slapd") + " " + BackendPort).Code);
+        Assert.Equal(0, Run("sh", Path.Combine(Repo, "stubs/slapd/start.sh") + " " + Path.Combine(Work, "slapd") + " " + BackendPort + " " + BackendTlsPort).Code);
+        // The gateway's own certificate, in the legacy PKCS#12 that Mono reads; ldapsearch trusts it.
+        string crt = Path.Combine(Work, "gateway.crt");
+        Assert.Equal(0, Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -addext subjectAltName=IP:127.0.0.1 -keyout " + Work + "/gateway.key -out " + crt).Code);
+        Assert.Equal(0, Run("openssl", "pkcs12 -export -in " + crt + " -inkey " + Work + "/gateway.key -out " + Pfx + " -passout pass:pfx-secret -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1").Code);
+        Thumbprint = Run("openssl", "x509 -in " + crt + " -noout -fingerprint -sha1").Output.Split('=')[1].Replace(":", "").Trim();
+        Environment.SetEnvironmentVariable("LDAPTLS_CACERT", crt);
         Configure();
         new Thread(() => _server.ServerStart()) { IsBackground = true }.Start();
         WaitForPort(Port, true);
@@ -55,6 +64,25 @@ public sealed class Gateway : IDisposable
             "AllowSMS=1", "AllowPushApp=1"
         }));
         File.SetLastWriteTime(conf, DateTime.Now.AddSeconds(++_version));
+    }
+
+    /// <summary>
+    /// Starts DrateTor.exe under mono-service from a copy of the build output with its own ldap.conf.
+    /// </summary>
+    public Process StartService(string name, int port, params string[] lines)
+    {
+        string dir = Path.Combine(Work, name);
+        Directory.CreateDirectory(dir);
+        foreach (string file in Directory.GetFiles(Bin))
+        {
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        }
+        ConfigureIn(dir, port, lines);
+        var info = new ProcessStartInfo("mono-service", "-l:" + dir + "/lock -d:" + dir + " --no-daemon DrateTor.exe") { UseShellExecute = false };
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        var service = Process.Start(info);
+        WaitForPort(port, true);
+        return service;
     }
 
     /// <summary>

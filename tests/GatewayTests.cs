@@ -127,20 +127,10 @@ public class GatewayTests
     public void ServiceUnderMonoServiceAnswersAndEndsOnKill()
     {
         const int port = 23391;
-        string dir = Path.Combine(_gateway.Work, "service");
-        Directory.CreateDirectory(dir);
-        foreach (string file in Directory.GetFiles(Gateway.Bin))
-        {
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-        }
-        _gateway.ConfigureIn(dir, port);
-        var info = new ProcessStartInfo("mono-service", "-l:" + dir + "/lock -d:" + dir + " --no-daemon DrateTor.exe") { UseShellExecute = false };
-        info.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using (var service = Process.Start(info))
+        using (var service = _gateway.StartService("service", port))
         {
             try
             {
-                Gateway.WaitForPort(port, true);
                 Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
             }
             finally

@@ -59,14 +59,14 @@ namespace ServerRequestManagerLdapLib
             return x509;
         }
         /// <summary>
-        /// The collection is taken before Close, so callers can still enumerate it after the store
-        /// is closed.
+        /// A copy of the collection is taken before Close, so callers can still enumerate it after
+        /// the store is closed (Mono's store empties its own collection on Close).
         /// </summary>
         private static X509Certificate2Collection GetLocalMachineCertificates()
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection retval = store.Certificates;
+            X509Certificate2Collection retval = new X509Certificate2Collection(store.Certificates);
             store.Close();
             return retval;
         }

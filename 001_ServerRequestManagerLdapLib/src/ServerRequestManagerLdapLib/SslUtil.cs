@@ -7,12 +7,28 @@ namespace ServerRequestManagerLdapLib
     internal class SslUtil
     {
         /// <summary>
+        /// Mono's SslStream throws from some of these properties (HashStrength with an AEAD cipher,
+        /// CheckCertRevocationStatus); the exception's name is traced in their place.
+        /// </summary>
+        private static object Read(Func<object> property)
+        {
+            try
+            {
+                return property();
+            }
+            catch (Exception ex)
+            {
+                return ex.GetType().Name;
+            }
+        }
+
+        /// <summary>
         /// Each line below is written to the trace file only when trace is true.
         /// </summary>
         public static void DisplaySecurityLevel(SslStream stream, bool trace)
         {
             Utils.WriteTraceFile(string.Format("Cipher: {0} strength {1}", stream.CipherAlgorithm, stream.CipherStrength), trace);
-            Utils.WriteTraceFile(string.Format("Hash: {0} strength {1}", stream.HashAlgorithm, stream.HashStrength), trace);
+            Utils.WriteTraceFile(string.Format("Hash: {0} strength {1}", stream.HashAlgorithm, Read(() => stream.HashStrength)), trace);
             Utils.WriteTraceFile(string.Format("Key exchange: {0} strength {1}", stream.KeyExchangeAlgorithm, stream.KeyExchangeStrength), trace);
             Utils.WriteTraceFile(string.Format("Protocol: {0}", stream.SslProtocol), trace);
         }
@@ -31,7 +47,7 @@ namespace ServerRequestManagerLdapLib
         public static void DisplayCertificateInformation(SslStream stream, bool trace)
         {
             Utils.WriteTraceFile(string.Format("Certificate revocation list checked: {0}",
-                stream.CheckCertRevocationStatus),trace);
+                Read(() => stream.CheckCertRevocationStatus)),trace);
 
             // The null branches for both certificates pass true, so a missing certificate is
             // traced even when trace is false.
