@@ -94,6 +94,14 @@ public sealed class Gateway : IDisposable
         return (File.Exists(outbox) ? File.ReadAllLines(outbox) : new string[0]).Select(l => l.Split(' ')).Where(l => l[0] == user).ToArray();
     }
 
+    /// <summary>
+    /// What the in-process gateway has written to its trace files so far.
+    /// </summary>
+    public static string Trace()
+    {
+        return string.Concat(Directory.GetFiles(Path.Combine(Bin, "logs")).OrderBy(f => f).Select(File.ReadAllText));
+    }
+
     public static (int Code, string Output) Ldap(string tool, string uri, string dn, string password, string extra = "")
     {
         return Run(tool, "-x -H " + uri + " " + (dn == null ? "" : "-D " + dn + " -w \"" + password + "\" ") + extra);

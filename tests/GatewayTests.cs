@@ -40,7 +40,7 @@ public class GatewayTests
         Assert.Contains("dn: " + Dn("bob"), two.Output);
         Assert.Contains("numEntries: 2", two.Output);
         Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "bob-secret," + sms[2]).Code);
-        Assert.DoesNotContain(sms[2], string.Concat(Directory.GetFiles(Path.Combine(Gateway.Bin, "logs")).Select(File.ReadAllText)));
+        Assert.DoesNotContain(sms[2], Gateway.Trace());
     }
 
     [Fact]
@@ -121,6 +121,23 @@ public class GatewayTests
         }
         Assert.Equal(4, answers.Count);
         Assert.Equal(0, answers.Last().ChildAttributes[0].GetValue<int>());
+    }
+
+    [Fact]
+    public void TraceLevelTwoWritesThePackets()
+    {
+        _gateway.Configure("TraceLevel=2");
+        int written = Gateway.Trace().Length;
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
+        Assert.Contains("..... Universal OctetString : " + Dn("bob"), Gateway.Trace().Substring(written));
+    }
+
+    [Fact]
+    public void InstallUtilRunsTheServiceInstaller()
+    {
+        var install = Gateway.Run("sh", "-c \"cd " + Gateway.Bin + " && mono /usr/lib/mono/4.5/installutil.exe DrateTor.exe\"");
+        Assert.Equal(0, install.Code);
+        Assert.Contains("OnCommitted", install.Output);
     }
 
     [Fact]
