@@ -117,15 +117,15 @@ public sealed class Gateway : IDisposable
 
     public static void WaitForPort(int port, bool open)
     {
-        for (int i = 0; i < 300 && IsOpen(port) != open; i++) Thread.Sleep(100);
-        Assert.Equal(open, IsOpen(port));
+        for (int i = 0; i < 300 && IsOpen("127.0.0.1", port) != open; i++) Thread.Sleep(100);
+        Assert.Equal(open, IsOpen("127.0.0.1", port));
     }
 
-    static bool IsOpen(int port)
+    public static bool IsOpen(string address, int port)
     {
         try
         {
-            using (new TcpClient("127.0.0.1", port)) return true;
+            using (new TcpClient(address, port)) return true;
         }
         catch (SocketException)
         {

@@ -149,6 +149,8 @@ public class GatewayTests
             try
             {
                 Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
+                // LdapGatewayEndPoint=127.0.0.1: another loopback address is not served.
+                Assert.False(Gateway.IsOpen("127.0.0.2", port));
             }
             finally
             {
