@@ -44,6 +44,11 @@ public sealed class Gateway : IDisposable
         WaitForPort(Port, true);
     }
 
+    public static string Dn(string user)
+    {
+        return "uid=" + user + ",ou=people," + Base;
+    }
+
     /// <summary>
     /// Writes ldap.conf into dir (the library's by default): the given lines, then the defaults,
     /// which they override since the first of a key wins. Each write is dated later than the last.
@@ -60,7 +65,7 @@ public sealed class Gateway : IDisposable
         {
             "TraceLevel=1", "LdapGatewayPort=" + port, "LdapGatewayEndPoint=127.0.0.1", "LdapTargetDirectory=Ldap",
             "LdapEndPoint=127.0.0.1", "LdapEndPointPort=" + BackendPort, "LdapUseTls=0", "AuthServerURL=" + Users,
-            "LdapGatewayServiceAccount=uid=ldapgw,ou=people," + Base, "LdapGatewayServiceAccountPw=gateway-secret",
+            "LdapGatewayServiceAccount=" + Dn("ldapgw"), "LdapGatewayServiceAccountPw=gateway-secret",
             "AllowSMS=1", "AllowPushApp=1"
         }));
         File.SetLastWriteTime(conf, DateTime.Now.AddSeconds(++_version));

@@ -20,26 +20,21 @@ public class GatewayTests
         gateway.Configure();
     }
 
-    static string Dn(string user)
-    {
-        return "uid=" + user + ",ou=people," + Gateway.Base;
-    }
-
     [Fact]
     public void SentCodeBindsAndSearchesPassThrough()
     {
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,S").Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("alice"), "alice-secret,S").Code);
         string[] sms = _gateway.Sent("alice").Last();
         Assert.Equal("Sms", sms[1]);
 
-        var one = Gateway.Ldap("ldapsearch", Uri, Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (uid=alice) dn");
+        var one = Gateway.Ldap("ldapsearch", Uri, Gateway.Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (uid=alice) dn");
         Assert.Equal(0, one.Code);
-        Assert.Contains("dn: " + Dn("alice"), one.Output);
-        var two = Gateway.Ldap("ldapsearch", Uri, Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (|(uid=alice)(uid=bob)) dn");
+        Assert.Contains("dn: " + Gateway.Dn("alice"), one.Output);
+        var two = Gateway.Ldap("ldapsearch", Uri, Gateway.Dn("alice"), "alice-secret," + sms[2], "-b " + Gateway.Base + " (|(uid=alice)(uid=bob)) dn");
         Assert.Equal(0, two.Code);
-        Assert.Contains("dn: " + Dn("bob"), two.Output);
+        Assert.Contains("dn: " + Gateway.Dn("bob"), two.Output);
         Assert.Contains("numEntries: 2", two.Output);
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "bob-secret," + sms[2]).Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("alice"), "bob-secret," + sms[2]).Code);
         Assert.DoesNotContain(sms[2], Gateway.Trace());
     }
 
@@ -48,14 +43,14 @@ public class GatewayTests
     {
         _gateway.Configure("AllowSMS=0");
         int sent = _gateway.Sent("alice").Length;
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,SendSMS").Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("alice"), "alice-secret,SendSMS").Code);
         Assert.Equal(sent, _gateway.Sent("alice").Length);
     }
 
     [Fact]
     public async Task ApprovedPushBinds()
     {
-        var bind = Task.Run(() => Gateway.Ldap("ldapwhoami", Uri, Dn("alice"), "alice-secret,?"));
+        var bind = Task.Run(() => Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("alice"), "alice-secret,?"));
         string[] push = null;
         for (int i = 0; i < 100 && push == null; i++)
         {
@@ -70,16 +65,16 @@ public class GatewayTests
     [Fact]
     public void BypassMfaUserBindsWithThePasswordAlone()
     {
-        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-secret").Code);
     }
 
     [Fact]
     public void TargetPelreZaChecksItsOwnPasswordForUidAndCnNames()
     {
         _gateway.Configure("LdapTargetDirectory=PelreZa");
-        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-pelreza").Code);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-pelreza").Code);
         Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, "cn=bob,ou=people," + Gateway.Base, "bob-pelreza").Code);
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-secret").Code);
     }
 
     [Fact]
@@ -87,10 +82,10 @@ public class GatewayTests
     {
         Assert.Equal(0, Gateway.Run("sh", "-c \"id gwlocal || useradd -M gwlocal; echo gwlocal:local-secret | chpasswd\"").Code);
         _gateway.Configure("LdapTargetDirectory=ActiveDirectory");
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "local-secret,S").Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("gwlocal"), "local-secret,S").Code);
         string code = _gateway.Sent("gwlocal").Last()[2];
-        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "local-secret," + code).Code);
-        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Dn("gwlocal"), "wrong-secret," + code).Code);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("gwlocal"), "local-secret," + code).Code);
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("gwlocal"), "wrong-secret," + code).Code);
     }
 
     [Fact]
@@ -128,8 +123,8 @@ public class GatewayTests
     {
         _gateway.Configure("TraceLevel=2");
         int written = Gateway.Trace().Length;
-        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Dn("bob"), "bob-secret").Code);
-        Assert.Contains("..... Universal OctetString : " + Dn("bob"), Gateway.Trace().Substring(written));
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-secret").Code);
+        Assert.Contains("..... Universal OctetString : " + Gateway.Dn("bob"), Gateway.Trace().Substring(written));
     }
 
     [Fact]
@@ -148,7 +143,7 @@ public class GatewayTests
         {
             try
             {
-                Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
+                Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldap://127.0.0.1:" + port, Gateway.Dn("bob"), "bob-secret").Code);
                 // LdapGatewayEndPoint=127.0.0.1: another loopback address is not served.
                 Assert.False(Gateway.IsOpen("127.0.0.2", port));
             }

@@ -13,11 +13,6 @@ public class TlsTests
         _gateway = gateway;
     }
 
-    static string Dn(string user)
-    {
-        return "uid=" + user + ",ou=people," + Gateway.Base;
-    }
-
     [Fact]
     public void PfxListenerWithBackendOverTlsBindsWithSentCodeAndSearches()
     {
@@ -28,15 +23,15 @@ public class TlsTests
             try
             {
                 string uri = "ldaps://127.0.0.1:" + port;
-                Assert.Equal(49, Gateway.Ldap("ldapwhoami", uri, Dn("alice"), "alice-secret,S").Code);
+                Assert.Equal(49, Gateway.Ldap("ldapwhoami", uri, Gateway.Dn("alice"), "alice-secret,S").Code);
                 string code = _gateway.Sent("alice").Last()[2];
-                var search = Gateway.Ldap("ldapsearch", uri, Dn("alice"), "alice-secret," + code, "-b " + Gateway.Base + " (uid=bob) dn");
+                var search = Gateway.Ldap("ldapsearch", uri, Gateway.Dn("alice"), "alice-secret," + code, "-b " + Gateway.Base + " (uid=bob) dn");
                 Assert.Equal(0, search.Code);
-                Assert.Contains("dn: " + Dn("bob"), search.Output);
+                Assert.Contains("dn: " + Gateway.Dn("bob"), search.Output);
 
                 // The backend's certificate names localhost, not the address.
                 _gateway.ConfigureIn(Path.Combine(_gateway.Work, "pfx"), port, tls.Concat(new[] { "LdapEndPoint=127.0.0.1" }).ToArray());
-                Assert.NotEqual(0, Gateway.Ldap("ldapwhoami", uri, Dn("bob"), "bob-secret").Code);
+                Assert.NotEqual(0, Gateway.Ldap("ldapwhoami", uri, Gateway.Dn("bob"), "bob-secret").Code);
             }
             finally
             {
@@ -54,7 +49,7 @@ public class TlsTests
         {
             try
             {
-                Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldaps://127.0.0.1:" + port, Dn("bob"), "bob-secret").Code);
+                Assert.Equal(0, Gateway.Ldap("ldapwhoami", "ldaps://127.0.0.1:" + port, Gateway.Dn("bob"), "bob-secret").Code);
             }
             finally
             {
