@@ -31,7 +31,7 @@ public sealed class Gateway : IDisposable
     {
         Directory.CreateDirectory(Work);
         // bob's PelreZa password differs from his directory one, so a test can tell which was checked.
-        File.WriteAllLines(Users, new[] { "alice=alice-secret", "bob=bob-pelreza,BypassMFA", "ldapgw=gateway-secret,BypassMFA", "gwlocal=local-secret" });
+        File.WriteAllLines(Users, new[] { "alice=alice-secret", "bob=bob-pelreza,BypassMFA", "ldapgw=gateway-secret,BypassMFA", "gwlocal=local-secret", "carol=car,ol" });
         Assert.Equal(0, Run("sh", Path.Combine(Repo, "stubs/slapd/start.sh") + " " + Path.Combine(Work, "slapd") + " " + BackendPort + " " + BackendTlsPort).Code);
         // The gateway's own certificate, in the legacy PKCS#12 that Mono reads; ldapsearch trusts it.
         string crt = Path.Combine(Work, "gateway.crt");

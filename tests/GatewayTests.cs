@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Libs.LDAP.Core;
+using ServerRequestManagerLdapLib;
 using Xunit;
 
 [Collection("gateway")]
@@ -75,6 +76,9 @@ public class GatewayTests
         Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-pelreza").Code);
         Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, "cn=bob,ou=people," + Gateway.Base, "bob-pelreza").Code);
         Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("bob"), "bob-secret").Code);
+        // A password holding a comma: the code follows the last one.
+        Assert.Equal(49, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("carol"), "car,ol,S").Code);
+        Assert.Equal(0, Gateway.Ldap("ldapwhoami", Uri, Gateway.Dn("carol"), "car,ol," + _gateway.Sent("carol").Last()[2]).Code);
     }
 
     [Fact]
@@ -139,6 +143,10 @@ public class GatewayTests
     public void ServiceUnderMonoServiceAnswersAndEndsOnKill()
     {
         const int port = 23391;
+        // The fixture's gateway holds the port in ldap.conf: ServerStart gives 1, not a loop with no listener.
+        var busy = Task.Run(() => new ServerRequestManagerLdap().ServerStart());
+        Assert.True(busy.Wait(10000));
+        Assert.Equal(1, busy.Result);
         using (var service = _gateway.StartService("service", port))
         {
             try

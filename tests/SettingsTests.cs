@@ -20,6 +20,9 @@ public class SettingsTests
         var plain = Load("LdapUseTls=false");
         Assert.False(plain.LdapUseTls);
         Assert.Equal(389, plain.LdapEndPointPort);
+        var high = Load("LdapGatewayPort=40389", "LdapEndPointPort=40636");
+        Assert.Equal(40389, high.LdapGatewayPort);
+        Assert.Equal(40636, high.LdapEndPointPort);
     }
 
     [Fact]

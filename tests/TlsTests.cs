@@ -32,6 +32,10 @@ public class TlsTests
                 // The backend's certificate names localhost, not the address.
                 _gateway.ConfigureIn(Path.Combine(_gateway.Work, "pfx"), port, tls.Concat(new[] { "LdapEndPoint=127.0.0.1" }).ToArray());
                 Assert.NotEqual(0, Gateway.Ldap("ldapwhoami", uri, Gateway.Dn("bob"), "bob-secret").Code);
+
+                // A PFX password that no longer opens it: nothing is served with the earlier certificate.
+                _gateway.ConfigureIn(Path.Combine(_gateway.Work, "pfx"), port, new[] { "LdapGatewaySslCertificatePfxPw=wrong", "LdapEndPoint=localhost" }.Concat(tls).ToArray());
+                Assert.NotEqual(0, Gateway.Ldap("ldapwhoami", uri, Gateway.Dn("bob"), "bob-secret").Code);
             }
             finally
             {

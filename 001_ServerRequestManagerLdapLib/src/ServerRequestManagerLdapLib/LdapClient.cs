@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -23,12 +25,12 @@ namespace ServerRequestManagerLdapLib
             string hostTarget = hostname;
             try
             {
-                // If resolution fails or returns no address, hostTarget stays as given and must
-                // then parse as a literal IP. Otherwise only the first address is used.
+                // If resolution fails or returns no IPv4 address, hostTarget stays as given and
+                // must then parse as a literal IP. Otherwise the first IPv4 address is used.
                 IPHostEntry ipE = Dns.GetHostEntry(hostname);
                 if (ipE.AddressList.Length == 0)
                     throw new Exception("Invalid host name:" + hostname);
-                hostTarget = ipE.AddressList[0].ToString();
+                hostTarget = ipE.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
             }
             catch (Exception)
             {
@@ -56,8 +58,8 @@ namespace ServerRequestManagerLdapLib
         }
 
         /// <summary>
-        /// Polls every 100 ms with no timeout. It returns only the bytes available at the moment
-        /// data first appears.
+        /// Polls every 100 ms with no timeout. It returns one whole LDAP message: its tag, its BER
+        /// length and then its content, which may arrive in several segments.
         /// </summary>
         public byte[] ReceiveTransacation()
         {
@@ -74,8 +76,18 @@ namespace ServerRequestManagerLdapLib
                 Thread.Sleep(100);
             }
 
-            msgBuffer = new byte[m_socWorker.Available];
-            m_socWorker.Receive(msgBuffer);
+            var stream = new NetworkStream(m_socWorker);
+            int tag = stream.ReadByte();
+            int length = Libs.LDAP.Core.Utils.BerLengthToInt(stream, out byte[] lengthBytes, out int count);
+            msgBuffer = new byte[1 + count + length];
+            msgBuffer[0] = (byte)tag;
+            Array.Copy(lengthBytes, 0, msgBuffer, 1, count);
+            for (int read = 1 + count, n; read < msgBuffer.Length; read += n)
+            {
+                n = stream.Read(msgBuffer, read, msgBuffer.Length - read);
+                if (n == 0)
+                    throw new EndOfStreamException("Connection closed before the LDAP message was complete.");
+            }
             return msgBuffer;
         }
     }

@@ -20,7 +20,7 @@ namespace ServerRequestManagerLdapLib
             SearchResponse response = null;
             try
             {
-                SearchRequest searchRequest = new SearchRequest(userStoreDN, filter, SearchScope.Subtree, attributes);
+                SearchRequest searchRequest = new SearchRequest(userStoreDN, filter, scope, attributes);
                 response = (SearchResponse)conn.SendRequest(searchRequest);
                 // With zero entries, the indexing throws. The catch then reports Other while still
                 // returning the response already received.

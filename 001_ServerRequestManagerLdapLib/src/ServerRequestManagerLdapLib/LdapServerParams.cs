@@ -130,10 +130,6 @@ namespace ServerRequestManagerLdapLib
                 Utils.WriteTraceFile(string.Format("ServerParameters: Loading Settings. ConfigFile={0}, CachedConfigFileDate={1}, LastModifiedConfigFileDate={2}", _configFilePath, _configFileLastModifiedDate, aDt) + " Refreshing server ldap.config.", true);
                 Utils.WriteLogEntry(Utils.GetEventSourceName(), "Reloading system parameters from config file:" + _configFilePath, System.Diagnostics.EventLogEntryType.Error, 2, 1);
         
-                // The timestamp is recorded before parsing starts. If parsing throws partway
-                // through, later calls will not retry until the file changes again.
-                _configFileLastModifiedDate = aDt;
-
                 PropertyFile propFile = new PropertyFile(_configFilePath);
 
                 string sStr = propFile.Get("TraceLevel", "0");
@@ -173,7 +169,7 @@ namespace ServerRequestManagerLdapLib
 
 
                 sStr = propFile.Get("LdapGatewayPort", "389");
-                LdapGatewayPort = Utils.StringToShort(sStr);
+                LdapGatewayPort = Utils.StringToInt(sStr);
                 LdapGatewayEndPoint = propFile.Get("LdapGatewayEndPoint", "");
 
                 Utils.WriteTraceFile(string.Format("ServerParameters: Gateway Server Settings:  LdapGatewayPort={0}, LdapGatewayEndPoint={1}", LdapGatewayPort, LdapGatewayEndPoint), true);
@@ -192,8 +188,9 @@ namespace ServerRequestManagerLdapLib
                 SSLCertificatePfxPw = propFile.Get("LdapGatewaySslCertificatePfxPw", "");
                 SSLCertificatePfxPath = propFile.Get("LdapGatewaySslCertificatePfxPath", "");
 
-                // When both are set, a PFX path wins over a thumbprint. A load failure is only
-                // logged, and any certificate from an earlier load is kept.
+                // When both are set, a PFX path wins over a thumbprint. A certificate that cannot
+                // be loaded fails the whole load, so no connection is served without it or with
+                // one from an earlier load.
                 if (!string.IsNullOrEmpty(SSLCertificatePfxPath)) //Specifed Path to PFX takes precedence over thumprrint
                 {
                     Utils.WriteTraceFile("ServerParameters: Loading certificate=" + SSLCertificatePfxPath + "...", true);
@@ -205,6 +202,7 @@ namespace ServerRequestManagerLdapLib
                     catch (Exception ex)
                     {
                         Utils.WriteTraceFile("ServerParameters: Error loading certificate=" + SSLCertificatePfxPath + ". verify that LdapGatewaySslCertificatePfxPw has been specified and is correct. Error=" + ex.Message, true);
+                        return false;
                     }
                 }
                 else if(!string.IsNullOrEmpty(SSLCertificateThumbprint)) //Specifed Thumbprint 
@@ -218,6 +216,7 @@ namespace ServerRequestManagerLdapLib
                     catch (Exception ex)
                     {
                         Utils.WriteTraceFile("ServerParameters: Error loading certificate=" + SSLCertificateThumbprint + ". Verify that LdapGatewaySslCertificatePfxPw has been specified and is correct. Error=" + ex.Message, true);
+                        return false;
                     }
                 }
 
@@ -306,7 +305,7 @@ namespace ServerRequestManagerLdapLib
                 // The default port depends on LdapUseTls, so TLS has to be parsed before this
                 // line: 636 with TLS, 389 without.
                 sStr = propFile.Get("LdapEndPointPort", LdapUseTls ? "636" : "389");
-                LdapEndPointPort = Utils.StringToShort(sStr);
+                LdapEndPointPort = Utils.StringToInt(sStr);
 
                 LdapEndPoint = propFile.Get("LdapEndPoint", "");
                 LdapEndPointBaseDn = propFile.Get("LdapBaseDn", "");
@@ -336,6 +335,9 @@ namespace ServerRequestManagerLdapLib
 
                 DemoLdapUserName = propFile.Get("LdapDemoUsername", "");
 
+                // The timestamp is recorded once parsing has finished. A load that throws or fails
+                // partway through is retried at the next call.
+                _configFileLastModifiedDate = aDt;
 
                 return true;
 

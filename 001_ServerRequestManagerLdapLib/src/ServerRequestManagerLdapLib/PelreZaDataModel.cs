@@ -273,11 +273,12 @@ namespace ServerRequestManagerLdapLib
                 */
                 var userPassword = password.Split(',');
 
-                // With no comma the OTP is empty, and ValidateMFA then validates an empty code.
-                if (userPassword.Length == 2)
+                // With no comma the OTP is empty, and ValidateMFA then validates an empty code. The
+                // OTP follows the last comma, so the password itself may hold commas.
+                if (userPassword.Length >= 2)
                 {
-                    password = userPassword[0].Trim();
-                    otp = userPassword[1].Trim();
+                    password = string.Join(",", userPassword, 0, userPassword.Length - 1).Trim();
+                    otp = userPassword[userPassword.Length - 1].Trim();
                 }
             }
 
@@ -295,7 +296,8 @@ namespace ServerRequestManagerLdapLib
             }
             else
             {
-                if (!ValidateFirstFactor(conn, username, password, sfaOnly, ref message, ref returnCode))
+                // In sfaOnly mode the forced LDAP bind needs the DN, as above.
+                if (!ValidateFirstFactor(conn, sfaOnly ? usernameDN : username, password, sfaOnly, ref message, ref returnCode))
                 {
                     return false;
                 }

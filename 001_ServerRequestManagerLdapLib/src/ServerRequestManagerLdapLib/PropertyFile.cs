@@ -174,8 +174,8 @@ namespace ServerRequestManagerLdapLib
                             string value = line.Substring(index + 1).Trim();
 
                             // Strips a single pair of matching outer quotes, so "'secret'" becomes
-                            // secret.
-                            if ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'")))
+                            // secret. A lone quote is kept as the value.
+                            if (value.Length > 1 && ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'"))))
                                 value = value.Substring(1, value.Length - 2);
 
                             // If a key appears more than once, the first occurrence wins and later
@@ -221,7 +221,7 @@ namespace ServerRequestManagerLdapLib
                     string key = line.Substring(0, index).Trim();
                     string value = line.Substring(index + 1).Trim();
 
-                    if ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'")))
+                    if (value.Length > 1 && ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'"))))
                         value = value.Substring(1, value.Length - 2);
 
                     try

@@ -78,7 +78,7 @@ namespace ServerRequestManagerLdapLib
         }
 
         /// <summary>
-        /// Returns 1 if the settings cannot be loaded or the listener cannot be created. Otherwise
+        /// Returns 1 if the settings cannot be loaded or the listener cannot be started. Otherwise
         /// the calling thread stays in the loop until ServerStop, then returns 0.
         /// </summary>
         public int ServerStart()
@@ -107,6 +107,8 @@ namespace ServerRequestManagerLdapLib
                         // Binds on LdapGatewayEndPoint, or on every interface when it is empty. The
                         // address and port are read once here, so a later settings refresh does not rebind.
                         _tcpListener = new TcpListener(string.IsNullOrEmpty(_serverparms.LdapGatewayEndPoint) ? IPAddress.Any : IPAddress.Parse(_serverparms.LdapGatewayEndPoint), _serverparms.LdapGatewayPort);
+                        // Started here, so a port already in use returns 1 below.
+                        _tcpListener.Start();
 
                         _listenThread = new Thread(ListenForClients);
                         Utils.WriteLogEntry(Utils.GetEventSourceName(), "Listener: Starting",
@@ -131,8 +133,6 @@ namespace ServerRequestManagerLdapLib
          {
              try
              {
-             _tcpListener.Start();
-            
              while (!_shutdown)
              {
                  //blocks until a client has connected to the server
@@ -167,8 +167,8 @@ namespace ServerRequestManagerLdapLib
          }
              catch (Exception ex)
              {
-                 // An exception from Start or AcceptTcpClient ends the listener thread, and it is
-                 // only traced.
+                 // An exception from AcceptTcpClient ends the listener thread, and it is only
+                 // traced.
                  Utils.WriteTraceFile("Listener: Could not start. Exception: " + ex.Message);
              }
     }

@@ -199,8 +199,8 @@ namespace ServerRequestManagerLdapLib
         }
 
         /// <summary>
-        /// Looks up the message for the current thread culture and returns "" when the resource or
-        /// key cannot be found.
+        /// Looks up the message for the current thread culture and returns the error text when the
+        /// resource or key cannot be found.
         /// </summary>
         public static string getSystemMessage(string sMessageName)
         {
@@ -209,7 +209,7 @@ namespace ServerRequestManagerLdapLib
             var sErrorMsg = "";
              // get the current thread culture
             var oCI = Thread.CurrentThread.CurrentCulture;
-            sMessageRes = getSystemMessage("SyleLioRadiusClassLib.SyleLioRadiusMessages", sMessageName, oCI, sErrorMsg);
+            sMessageRes = getSystemMessage("SyleLioRadiusClassLib.SyleLioRadiusMessages", sMessageName, oCI, ref sErrorMsg);
             if (sMessageRes.Length == 0)
             {
                    sMessageRes = sErrorMsg;
@@ -218,7 +218,7 @@ namespace ServerRequestManagerLdapLib
             return sMessageRes;
         }
 
-        private static string getSystemMessage(string resourceName, string searchValue, CultureInfo oCI, string sErrorMsg)
+        private static string getSystemMessage(string resourceName, string searchValue, CultureInfo oCI, ref string sErrorMsg)
         {
             // function to parse the string provided from the properties resource
             sErrorMsg = "";
@@ -404,8 +404,8 @@ namespace ServerRequestManagerLdapLib
             string result = String.Empty;
             lock (_locker2)
             {
-            // Create an instance of EventLog
-            var m_EventLog = new EventLog();
+            // Create an instance of EventLog, disposed once the entry is written
+            using (var m_EventLog = new EventLog())
              try
             {
                // If the source is not registered, WriteEntry tries to create it, which needs

@@ -33,8 +33,8 @@ namespace DrateTor
         {
             Utils.WriteLogEntry(Utils.GetEventSourceName(), "Stopping Service", EventLogEntryType.Information);
 
-            // The server is stopped through the current _srp, which StartServerThread replaced, so
-            // the instance started is the one stopped.
+            // The server is stopped through the current _srp, which StartService replaced and
+            // handed to its thread, so the instance started is the one stopped.
             _srp.ServerStop();
             _serviceThread = null;
             // A fresh instance is left so a later start or stop never reuses a stopped server.
@@ -47,23 +47,22 @@ namespace DrateTor
         {
             Utils.WriteLogEntry(Utils.GetEventSourceName(), "Starting Service", EventLogEntryType.Information);
 
+            // Replaces the instance made at construction here, before OnStart returns, and hands
+            // it to the thread, so a stop that comes before the thread runs still stops it.
+            _srp = new ServerRequestManagerLdap();
             // ServerStart runs on this thread so OnStart can return before the server finishes
             // starting.
             _serviceThread = new Thread(StartServerThread);
-            _serviceThread.Start();
+            _serviceThread.Start(_srp);
 
             // Logged once the thread is launched, not once the server is listening.
             Utils.WriteLogEntry(Utils.GetEventSourceName(), "Service Started", EventLogEntryType.Information);
         }
 
-        private void StartServerThread()
+        private void StartServerThread(object srp)
         {
-            // Replaces the instance made at construction; OnStop reads _srp after this, so a stop
-            // racing this line may stop the older, unstarted instance.
-            _srp = new ServerRequestManagerLdap();
-
             Utils.WriteLogEntry(Utils.GetEventSourceName(), "Starting Server Thread", EventLogEntryType.Information);
-            _srp.ServerStart();
+            ((ServerRequestManagerLdap)srp).ServerStart();
         }
     }
 }
