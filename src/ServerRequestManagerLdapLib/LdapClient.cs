@@ -41,14 +41,12 @@ namespace ServerRequestManagerLdapLib
 
         public byte[] SendRequest(byte[] outLdapClient)
         {
-            byte[] msgBuffer = null;
             try
             {
                 m_socWorker.ReceiveBufferSize = 65000;
                 m_socWorker.SendBufferSize = 65000;
                 m_socWorker.Send(outLdapClient);
-                msgBuffer = ReceiveTransacation();
-                return msgBuffer;
+                return ReceiveTransacation();
             }
             catch (Exception ex)
             {
@@ -68,7 +66,6 @@ namespace ServerRequestManagerLdapLib
                 return null;
             }
 
-            var msgBuffer = new byte[0];
             while (true)
             {
                 if (m_socWorker.Available != 0)
@@ -79,7 +76,7 @@ namespace ServerRequestManagerLdapLib
             var stream = new NetworkStream(m_socWorker);
             int tag = stream.ReadByte();
             int length = Libs.LDAP.Core.Utils.BerLengthToInt(stream, out byte[] lengthBytes, out int count);
-            msgBuffer = new byte[1 + count + length];
+            var msgBuffer = new byte[1 + count + length];
             msgBuffer[0] = (byte)tag;
             Array.Copy(lengthBytes, 0, msgBuffer, 1, count);
             for (int read = 1 + count, n; read < msgBuffer.Length; read += n)
