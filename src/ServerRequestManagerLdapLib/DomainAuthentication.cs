@@ -42,7 +42,7 @@ namespace ServerRequestManagerLdapLib
         {
             // Invalid credentials will return:
             // error code 1326 - Logon failure: the user name or password is incorrect.
-            IntPtr _NewToken = IntPtr.Zero;
+            IntPtr token = IntPtr.Zero;
             errorMsg = string.Empty;
             bool returnValue = false;
             try
@@ -61,7 +61,7 @@ namespace ServerRequestManagerLdapLib
                     password,
                     LOGON32_LOGON_NETWORK,
                     LOGON32_PROVIDER_DEFAULT,
-                    ref _NewToken);
+                    ref token);
                 if (!returnValue)
                 {
                     // This value is meaningful only because the import sets SetLastError = true.
@@ -75,9 +75,9 @@ namespace ServerRequestManagerLdapLib
             }
             finally
             {
-                if (_NewToken != IntPtr.Zero)
+                if (token != IntPtr.Zero)
                 {
-                    CloseHandle(_NewToken);
+                    CloseHandle(token);
                 }
             }
             return returnValue;

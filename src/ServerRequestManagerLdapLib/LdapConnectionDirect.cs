@@ -71,7 +71,7 @@ namespace ServerRequestManagerLdapLib
         public void Bind(string username, string password, string baseDN, int messageId, 
             ref string ldapMessage, ref int ldapReturnCode)
         {
-            LdapPacket pkO = new LdapPacket (messageId);
+            LdapPacket bindPacket = new LdapPacket (messageId);
             var user = username;
             if (!string.IsNullOrEmpty(baseDN)) {
                 user += ",";
@@ -87,15 +87,15 @@ namespace ServerRequestManagerLdapLib
             // Context tag 0 is the simple-authentication choice, and it carries the password.
             bindRequest.ChildAttributes.Add(
                 new LdapAttribute ((byte) 0, password));
-            pkO.ChildAttributes.Add(bindRequest);
+            bindPacket.ChildAttributes.Add(bindRequest);
             if (_trace) {
                 Utils.WriteTraceFile("LdapConnectionDirect Bind() Writing Data:", _trace);
                 if (_tracePacket) {
                     Utils.WriteTraceFile("LdapConnectionDirect Bind() Writing Data Packet:\r\n", _trace);
-                    LogPacket (pkO, 0);
+                    LogPacket (bindPacket, 0);
                 }
             }
-            WriteData(pkO.GetBytes());
+            WriteData(bindPacket.GetBytes());
             Stream stream;
             if (_useTls)
             {
@@ -120,7 +120,7 @@ namespace ServerRequestManagerLdapLib
             int.TryParse(answer.ChildAttributes[0].GetValue<string>(),out ldapReturnCode);
             // 2 error message
             ldapMessage = answer.ChildAttributes[2].GetValue<string>();
-            pkO.Dispose();
+            bindPacket.Dispose();
         }
         /// <summary>
         /// Prepends one byte: [0x0A,0x0B] with 0x30 gives [0x30,0x0A,0x0B].
@@ -271,14 +271,14 @@ namespace ServerRequestManagerLdapLib
                     ReadData(stream, out contentBytes, out packet);
                     combined.AddRange(contentBytes);
                 }
-                byte[] b3 = combined.ToArray();
+                byte[] combinedBytes = combined.ToArray();
                 if (_tracePacket)
                 {
-                    Utils.WriteTraceFile($"LdapConnectionDirect Other() Combined search outbound data:\r\n{Utils.HexDump(b3, 16)}", _trace);
+                    Utils.WriteTraceFile($"LdapConnectionDirect Other() Combined search outbound data:\r\n{Utils.HexDump(combinedBytes, 16)}", _trace);
                 }
                 // These packets were parsed only for tracing. The raw bytes are what is returned.
                 packet.Dispose();
-                return b3;
+                return combinedBytes;
             }
             return contentBytes;
         }
@@ -297,16 +297,16 @@ namespace ServerRequestManagerLdapLib
         /// Recursive dump in which depth adds dots: the root gets three, its children four. Only
         /// the root writes the begin and end markers.
         /// </summary>
-        public void LogPacket(LdapAttribute pkO, int ident)
+        public void LogPacket(LdapAttribute attribute, int indent)
         {
-            if (ident == 0)
+            if (indent == 0)
             {
                 Utils.WriteTraceFile("----------PACKET BEGIN----------", _trace);
             }
-            Utils.WriteTraceFile(new string('.', 3 + ident) + " " + pkO.ToString(), _trace);
-            foreach (LdapAttribute attrib in pkO.ChildAttributes)
-                LogPacket(attrib, ident + 1); // may throw exception
-            if (ident == 0)
+            Utils.WriteTraceFile(new string('.', 3 + indent) + " " + attribute.ToString(), _trace);
+            foreach (LdapAttribute attrib in attribute.ChildAttributes)
+                LogPacket(attrib, indent + 1); // may throw exception
+            if (indent == 0)
             {
                 Utils.WriteTraceFile("-----------PACKET END-----------", _trace);
             }

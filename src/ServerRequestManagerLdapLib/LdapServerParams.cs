@@ -118,16 +118,16 @@ namespace ServerRequestManagerLdapLib
 
                 Utils.WriteLogEntry(Utils.GetEventSourceName(), "Using config file:" + _configFilePath, System.Diagnostics.EventLogEntryType.Error, 2, 1);
 
-                DateTime aDt = System.IO.File.GetLastWriteTime(_configFilePath);
+                DateTime lastWriteTime = System.IO.File.GetLastWriteTime(_configFilePath);
 
                 // The file is reloaded only when its write time is later than the time cached at
                 // the last load. An unchanged file returns true without touching any property.
-                if (_configFileLastModifiedDate >= aDt)
+                if (_configFileLastModifiedDate >= lastWriteTime)
                 {
                     return true;
                 }
 
-                Utils.WriteTraceFile(string.Format("ServerParameters: Loading Settings. ConfigFile={0}, CachedConfigFileDate={1}, LastModifiedConfigFileDate={2}", _configFilePath, _configFileLastModifiedDate, aDt) + " Refreshing server ldap.config.", true);
+                Utils.WriteTraceFile(string.Format("ServerParameters: Loading Settings. ConfigFile={0}, CachedConfigFileDate={1}, LastModifiedConfigFileDate={2}", _configFilePath, _configFileLastModifiedDate, lastWriteTime) + " Refreshing server ldap.config.", true);
                 Utils.WriteLogEntry(Utils.GetEventSourceName(), "Reloading system parameters from config file:" + _configFilePath, System.Diagnostics.EventLogEntryType.Error, 2, 1);
         
                 PropertyFile propFile = new PropertyFile(_configFilePath);
@@ -337,7 +337,7 @@ namespace ServerRequestManagerLdapLib
 
                 // The timestamp is recorded once parsing has finished. A load that throws or fails
                 // partway through is retried at the next call.
-                _configFileLastModifiedDate = aDt;
+                _configFileLastModifiedDate = lastWriteTime;
 
                 return true;
 

@@ -132,19 +132,19 @@ namespace ServerRequestManagerLdapLib
             */
 
             //Sanitize request
-            ServerRequestManagerLdap.SendOtpDeliveryMethods ok = GetSendAuthMethod(otp);
+            ServerRequestManagerLdap.SendOtpDeliveryMethods sendMethod = GetSendAuthMethod(otp);
             // An unrecognised value comes back as None and falls through to OTP validation. Only a
             // recognised send or push command is checked against the allow flags.
-            if (!IsSendAuthMethodAllowed(ok) && ok != ServerRequestManagerLdap.SendOtpDeliveryMethods.None)
+            if (!IsSendAuthMethodAllowed(sendMethod) && sendMethod != ServerRequestManagerLdap.SendOtpDeliveryMethods.None)
             {
-                Utils.WriteTraceFile(string.Format("PelreZaDataModel ValidateMFA() Autheniication Method Requested:{0} is not permitted.", ok), true);
+                Utils.WriteTraceFile(string.Format("PelreZaDataModel ValidateMFA() Autheniication Method Requested:{0} is not permitted.", sendMethod), true);
                 return false;
             }
 
             /*
                 No send command: validate the value as an OTP.
             */
-            if (ok == ServerRequestManagerLdap.SendOtpDeliveryMethods.None)
+            if (sendMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.None)
             {
                 // An empty delivery mode asks the service to accept the code however it was
                 // delivered, which is the non-strict mode described above.
@@ -156,11 +156,11 @@ namespace ServerRequestManagerLdapLib
             /*
                 Now we allow Send OTP calls
             */
-            int requestedAuthMethod = (int)ok;
+            int requestedAuthMethod = (int)sendMethod;
 
             // Only Sms, Email and Voice reach this branch as sends. Any other non-None value
             // returned by GetSendAuthMethod is treated as a push request.
-            if ((ServerRequestManagerLdap.SendOtpDeliveryMethods)requestedAuthMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Sms || (ServerRequestManagerLdap.SendOtpDeliveryMethods)requestedAuthMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Email || (ServerRequestManagerLdap.SendOtpDeliveryMethods)requestedAuthMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Voice)
+            if (sendMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Sms || sendMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Email || sendMethod == ServerRequestManagerLdap.SendOtpDeliveryMethods.Voice)
             {
                 Utils.WriteTraceFile(string.Format("PelreZaDataModel ValidateMFA() Sending Otp to:{0} Method:{1}", userName, (SendOtpDeliveryMethods)requestedAuthMethod), _options.Trace);
                 _api.SendOtp(userName, (SendOtpDeliveryMethods)requestedAuthMethod, false);
@@ -193,10 +193,10 @@ namespace ServerRequestManagerLdapLib
                     return false;
                 }
 
-                string relyingPartRrestuiltMessageesult;
-                if (!WaitOnPush(_api, userName, tokenId, (SendPushMessageDeliveryMethods)requestedAuthMethod, out relyingPartRrestuiltMessageesult))
+                string pushResultMessage;
+                if (!WaitOnPush(_api, userName, tokenId, (SendPushMessageDeliveryMethods)requestedAuthMethod, out pushResultMessage))
                 {
-                    Utils.WriteTraceFile(string.Format("PelreZaDataModel ValidateMFA() WaitOnPush() for:{0} Method:{1} FAILED. Message={2} ", userName, (SendPushMessageDeliveryMethods)requestedAuthMethod, relyingPartRrestuiltMessageesult), true);
+                    Utils.WriteTraceFile(string.Format("PelreZaDataModel ValidateMFA() WaitOnPush() for:{0} Method:{1} FAILED. Message={2} ", userName, (SendPushMessageDeliveryMethods)requestedAuthMethod, pushResultMessage), true);
                     return false;
                 }
                 else
@@ -351,12 +351,12 @@ namespace ServerRequestManagerLdapLib
             ServerRequestManagerLdap.SendOtpDeliveryMethods requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.None;
             // Matching ignores case, so "sendsms", "s" and "S" give the same result. Comparisons
             // are exact, so a value with surrounding spaces maps to None.
-            string requestIn2 = requestIn.ToUpper();
+            string requestUpper = requestIn.ToUpper();
             /*
              * SEND_SMS
              */
 
-            if (requestIn2.Equals("SENDSMS") || requestIn2.Equals("S") || requestIn2.Equals("0"))
+            if (requestUpper.Equals("SENDSMS") || requestUpper.Equals("S") || requestUpper.Equals("0"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.Sms;
 
@@ -364,35 +364,35 @@ namespace ServerRequestManagerLdapLib
              /*
               * SEND_EMAIL
               */
-            else if (requestIn2.Equals("SENDEMAIL") || requestIn2.Equals("M") || requestIn2.Equals("1"))
+            else if (requestUpper.Equals("SENDEMAIL") || requestUpper.Equals("M") || requestUpper.Equals("1"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.Email;
             }
             /*
              * SEND_VOICE
              */
-            else if (requestIn2.Equals("SENDVOICE") || requestIn2.Equals("V") || requestIn2.Equals("2"))
+            else if (requestUpper.Equals("SENDVOICE") || requestUpper.Equals("V") || requestUpper.Equals("2"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.Voice;
             }
             /*
              * SMS_Push
              */
-            else if (requestIn2.Equals("PUSHSMS") || requestIn2.Equals("??") || requestIn2.Equals("P") || requestIn2.Equals("3"))
+            else if (requestUpper.Equals("PUSHSMS") || requestUpper.Equals("??") || requestUpper.Equals("P") || requestUpper.Equals("3"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.SmsPushQuestion;
             }
             /*
              * App_Push
              */
-            else if (requestIn2.Equals("PUSHAPPQUESTION") || requestIn2.Equals("?") || requestIn2.Equals("Q") || requestIn2.Equals("5") || requestIn2.Equals("PUSHAPP"))
+            else if (requestUpper.Equals("PUSHAPPQUESTION") || requestUpper.Equals("?") || requestUpper.Equals("Q") || requestUpper.Equals("5") || requestUpper.Equals("PUSHAPP"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.PushAppQuestion;
             }
             /*
              * PushVoice
              */
-            else if (requestIn2.Equals("PUSHVOICE") || requestIn2.Equals("#") || requestIn2.Equals("O") || requestIn2.Equals("7"))
+            else if (requestUpper.Equals("PUSHVOICE") || requestUpper.Equals("#") || requestUpper.Equals("O") || requestUpper.Equals("7"))
             {
                 requestedAuthMethod = ServerRequestManagerLdap.SendOtpDeliveryMethods.PushVoice;
             }

@@ -181,18 +181,18 @@ namespace ServerRequestManagerLdapLib
          {
              Utils.WriteTraceFile("HandleClientCommEx called. ",_serverparms.Trace);
              Utils.WriteTraceFile("HandleClientCommEx Starting Thread.",_serverparms.Trace);
-             var tmp = (ClientThreadStartParams)clientParams;
+             var startParams = (ClientThreadStartParams)clientParams;
              try
              {
-                 if (tmp.Options.SslX509Certificate != null)
+                 if (startParams.Options.SslX509Certificate != null)
                  {
-                     tmp.Server.HandleClientSsl( tmp.Tcpclientsocket, tmp.Options,
-                         tmp.Server);
+                     startParams.Server.HandleClientSsl( startParams.Tcpclientsocket, startParams.Options,
+                         startParams.Server);
                  }
                  else
                  {
-                     tmp.Server.HandleClient(tmp.Tcpclientsocket,
-                         tmp.Options, tmp.Server);
+                     startParams.Server.HandleClient(startParams.Tcpclientsocket,
+                         startParams.Options, startParams.Server);
                  }
              }
              catch (Exception lException)

@@ -16,11 +16,12 @@ namespace ServerRequestManagerLdapLib
     public static class Utils
     {
      /// <summary>
-     /// _locker guards the trace file and _locker2 guards the event log. WriteLogEntry takes
-     /// _locker2 and then _locker, and nothing takes them in the opposite order.
+     /// _traceFileLocker guards the trace file and _eventLogLocker guards the event log.
+     /// WriteLogEntry takes _eventLogLocker and then _traceFileLocker, and nothing takes them in
+     /// the opposite order.
      /// </summary>
-     private static readonly object _locker = new object();
-     private static readonly object _locker2 = new object();
+     private static readonly object _traceFileLocker = new object();
+     private static readonly object _eventLogLocker = new object();
 
         public static byte[] StrToByteArray(string str)
            {
@@ -140,19 +141,19 @@ namespace ServerRequestManagerLdapLib
         {
  
            // username can have domain e.g. test@domain  or domain\test
-                var numValues = fqdn.Split('@');
-                if (numValues.Length == 2)
+                var parts = fqdn.Split('@');
+                if (parts.Length == 2)
                 {
-                    domain = numValues[1];
-                    username = numValues[0];
+                    domain = parts[1];
+                    username = parts[0];
                 }
                 else
                 {
-                    numValues = fqdn.Split('\\');
-                    if (numValues.Length == 2)
+                    parts = fqdn.Split('\\');
+                    if (parts.Length == 2)
                     {
-                            domain = numValues[0];
-                            username = numValues[1];
+                            domain = parts[0];
+                            username = parts[1];
                     }
                     else
                     {
@@ -277,14 +278,14 @@ namespace ServerRequestManagerLdapLib
            */
         public static string WriteTraceFile(String message, bool writeTrace = true)
         {
-            var progname = String.Empty;
+            var result = String.Empty;
 
-            lock (_locker)
+            lock (_traceFileLocker)
                 {
                    if (!writeTrace)
                 {
-                        progname = "tracing is turned off";
-                        return progname;
+                        result = "tracing is turned off";
+                        return result;
                 }
                         var folder = new StringBuilder(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                         folder.Append("\\logs\\");
@@ -317,11 +318,11 @@ namespace ServerRequestManagerLdapLib
                     }
                     catch (Exception e1)
                     {
-                        progname = "TRACE FILE ERROR: " + e1.Message;
+                        result = "TRACE FILE ERROR: " + e1.Message;
                     }
                 }
 
-            return progname;
+            return result;
         }
 
         /// <summary>
@@ -402,20 +403,20 @@ namespace ServerRequestManagerLdapLib
                                            int EventId = 2, short Category = 1, byte[] rawData = null)
         {
             string result = String.Empty;
-            lock (_locker2)
+            lock (_eventLogLocker)
             {
             // Create an instance of EventLog, disposed once the entry is written
-            using (var m_EventLog = new EventLog())
+            using (var eventLog = new EventLog())
              try
             {
                // If the source is not registered, WriteEntry tries to create it, which needs
                // administrative rights.
-               m_EventLog.Source = Source;
+               eventLog.Source = Source;
 
-               m_EventLog.WriteEntry(Message, EventType, EventId, Category, rawData);
+               eventLog.WriteEntry(Message, EventType, EventId, Category, rawData);
                var trace = Utils.WriteTraceFile(Message);
                if(!String.IsNullOrEmpty(trace))
-                    m_EventLog.WriteEntry(trace, EventLogEntryType.Error, EventId, Category, rawData);
+                    eventLog.WriteEntry(trace, EventLogEntryType.Error, EventId, Category, rawData);
             }
             catch (Exception ex)
             {

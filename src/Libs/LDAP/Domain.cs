@@ -22,21 +22,21 @@ namespace Libs.LDAP
             return "dc=" + this.NormalizedDC + ",dc=" + this.DomainCommon ;
         }
 
-        private string pc;
+        private string normalizedDc;
         public string NormalizedDC 
         { 
             get
             {
-                if (this.pc == null)
+                if (this.normalizedDc == null)
                 {
-                    this.pc = (this.Company == null) ? "null" : this.Company.Name
+                    this.normalizedDc = (this.Company == null) ? "null" : this.Company.Name
                         .Replace(' ', '.')
                         .Replace('\t', '.')
                         .Replace(';', '.')
                         .ToLower();
-                    if (this.pc.EndsWith(".")) this.pc = this.pc.Substring(0,this.pc.Length-1);
+                    if (this.normalizedDc.EndsWith(".")) this.normalizedDc = this.normalizedDc.Substring(0,this.normalizedDc.Length-1);
                 }
-                return this.pc;
+                return this.normalizedDc;
             }
         }
 

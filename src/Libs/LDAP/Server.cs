@@ -46,13 +46,13 @@ namespace Libs.LDAP
             return (attr.LdapOperation == LdapOperation.UnbindRequest) || (attr.LdapOperation == LdapOperation.AbandonRequest);
         }
 
-        private void WriteAttributes(byte[] pkB, NetworkStream stream)
+        private void WriteAttributes(byte[] bytes, NetworkStream stream)
         {
-            stream.Write(pkB, 0, pkB.Length);
+            stream.Write(bytes, 0, bytes.Length);
         }
-        private void WriteAttributes(byte[] pkB, SslStream stream)
+        private void WriteAttributes(byte[] bytes, SslStream stream)
         {
-            stream.Write(pkB, 0, pkB.Length);
+            stream.Write(bytes, 0, bytes.Length);
         }
         private void WriteAttributes(LdapAttribute attr, NetworkStream stream)
         {
@@ -73,27 +73,27 @@ namespace Libs.LDAP
             return DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public void LogPacket(LdapAttribute pkO, int ident)
+        public void LogPacket(LdapAttribute attribute, int indent)
         {
-            if (ident == 0) ServerRequestManagerLdapLib.Utils.WriteTraceFile("----------PACKET BEGIN----------", this._serverparms.TracePacket);
-            ServerRequestManagerLdapLib.Utils.WriteTraceFile(new String('.', 3 + ident) + " " + pkO.ToString(), this._serverparms.TracePacket);
-            foreach (LdapAttribute attr in pkO.ChildAttributes)
+            if (indent == 0) ServerRequestManagerLdapLib.Utils.WriteTraceFile("----------PACKET BEGIN----------", this._serverparms.TracePacket);
+            ServerRequestManagerLdapLib.Utils.WriteTraceFile(new String('.', 3 + indent) + " " + attribute.ToString(), this._serverparms.TracePacket);
+            foreach (LdapAttribute attr in attribute.ChildAttributes)
             {
-                LogPacket(attr, ident + 1);
+                LogPacket(attr, indent + 1);
             }
-            if (ident == 0) ServerRequestManagerLdapLib.Utils.WriteTraceFile("-----------PACKET END-----------", this._serverparms.TracePacket);
+            if (indent == 0) ServerRequestManagerLdapLib.Utils.WriteTraceFile("-----------PACKET END-----------", this._serverparms.TracePacket);
         }
 
-        private string ExtractUser(string arg, ref string BindUR)
+        private string ExtractUser(string arg, ref string baseDn)
         {
             if (String.IsNullOrEmpty(arg)) return arg;
-            if (arg == BindUR)
+            if (arg == baseDn)
             {
                 arg = string.Empty;
             }
             else
             {
-                var trimArg = arg.Trim().Replace(BindUR, string.Empty).ToLower();
+                var trimArg = arg.Trim().Replace(baseDn, string.Empty).ToLower();
                 if (trimArg.EndsWith(","))
                 {
                     trimArg = trimArg.Substring(0, trimArg.Length - 1);
